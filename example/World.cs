@@ -25,8 +25,9 @@ public static class World
         var keyword = ScriptableObject.CreateInstance<TerminalKeyword>();
         keyword.word = "other";
         keyword.specialKeywordResult = other;
-        systems.AddComponent<Terminal>().terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
-        systems.GetComponent<Terminal>().terminalNodes.allKeywords = new[] { keyword };
+        var nodes = ScriptableObject.CreateInstance<TerminalNodesList>();
+        nodes.allKeywords = new[] { keyword };
+        systems.AddComponent<Terminal>().terminalNodes = nodes;
 
         var round = systems.AddComponent<StartOfRound>();
         round.elevatorTransform = new GameObject("Elevator").transform;
