@@ -119,7 +119,7 @@ namespace Unity.Netcode
         {
             no.NetworkObjectId = nextObjectId++;
             SpawnManager.SpawnedObjects[no.NetworkObjectId] = no;
-            foreach (var id in Remotes) links[id].Send(SpawnObject, no.NetworkObjectId, no.gameObject.name, Array.Empty<byte>());
+            foreach (var link in links.Values) link.Send(SpawnObject, no.NetworkObjectId, no.gameObject.name, Array.Empty<byte>());
         }
 
         private sealed class Link
