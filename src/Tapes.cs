@@ -121,8 +121,8 @@ namespace CymeLia
             // level's scene name must equal the cassette's LevelSceneName.
             Component c = cassette != null && item != null ? item.spawnPrefab?.GetComponent(cassette) : null;
             if (c == null || loaderField.GetValue(c) as string != "Galetry") return false;
-            object locked = unlockField.GetValue(c);
-            if (!(locked is bool) || !(bool)locked) return false;
+            object unlocks = unlockField.GetValue(c);
+            if (!(unlocks is bool) || !(bool)unlocks) return false;
             return level == null || level.SelectableLevel?.sceneName == sceneField.GetValue(c) as string;
         }
 
@@ -248,12 +248,12 @@ namespace CymeLia
                 rows.Add(new[] { level.NumberlessPlanetName, Key(name) == Key(level.NumberlessPlanetName) ? "" : name, item.itemName });
             }
             // the "Bury the Child" tape isn't found by the cassette scan above; add it for Roart by hand
-            ExtendedLevel cb = LethalLevelLoader.PatchedContent.ExtendedLevels.FirstOrDefault(l => Key(l.NumberlessPlanetName) == "roart");
+            ExtendedLevel roart = LethalLevelLoader.PatchedContent.ExtendedLevels.FirstOrDefault(l => Key(l.NumberlessPlanetName) == "roart");
             // Key("Bury the Child Videotape") also gives "burythechild", so the item matches with
             // or without the suffix.
-            Item cbItem = Items.FirstOrDefault(i => i != null && i.spawnPrefab != null && Key(i.itemName) == "burythechild");
-            if (cb != null && cbItem != null && !rows.Any(r => Key(r[0]) == Key("roart")))
-                rows.Add(new[] { cb.NumberlessPlanetName, "Bury the child", cbItem.itemName });
+            Item roartItem = Items.FirstOrDefault(i => i != null && i.spawnPrefab != null && Key(i.itemName) == "burythechild");
+            if (roart != null && roartItem != null && !rows.Any(r => Key(r[0]) == Key("roart")))
+                rows.Add(new[] { roart.NumberlessPlanetName, "Bury the child", roartItem.itemName });
             return rows;
         }
 
