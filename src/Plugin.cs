@@ -43,7 +43,7 @@ public class Plugin : BaseUnityPlugin
         Config.SaveOnConfigSet = true;
         // The table file sits in the BepInEx config folder, under the name the ListOrder
         // description uses.
-        TablePath = System.IO.Path.Combine(Paths.ConfigPath, "CymeLia.tapes.txt");
+        TablePath = Path.Combine(Paths.ConfigPath, "CymeLia.tapes.txt");
         new Harmony(Guid).PatchAll(typeof(Patches));
         Log.LogInfo($"CymeLia {Version} loaded");
     }

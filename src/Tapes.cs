@@ -99,7 +99,7 @@ namespace CymeLia
                 if (!File.Exists(Plugin.TablePath)) WriteDefault();
                 if (!File.Exists(Plugin.TablePath)) return table;
                 DateTime t = File.GetLastWriteTimeUtc(Plugin.TablePath);
-                int levels = LethalLevelLoader.PatchedContent.ExtendedLevels.Count;
+                int levels = PatchedContent.ExtendedLevels.Count;
                 int items = Items.Count;
                 // Any change reparses the whole file, so edits apply on the next command, and
                 // lines skipped for a moon or item that was not loaded yet get another chance once
@@ -154,7 +154,7 @@ namespace CymeLia
                 if (f.Length != 3 || f[0] == "" || f[2] == "") { Skip("needs: Moon | Tape name | Item", line, ref n); continue; }
                 // Moons are compared by Key, so case, punctuation and spacing in the file don't
                 // matter.
-                ExtendedLevel level = LethalLevelLoader.PatchedContent.ExtendedLevels.FirstOrDefault(l => Key(l.NumberlessPlanetName) == Key(f[0]));
+                ExtendedLevel level = PatchedContent.ExtendedLevels.FirstOrDefault(l => Key(l.NumberlessPlanetName) == Key(f[0]));
                 if (level == null) { Skip("unknown moon", line, ref n); continue; }
                 List<Item> matches = Items.Where(i => i != null && i.spawnPrefab != null && Spaced(i.itemName) == Spaced(f[2])).ToList();
                 // Items are matched first by their display name and then by their object name;
@@ -173,7 +173,7 @@ namespace CymeLia
                 if (table.Any(x => x.Level == level)) Skip("duplicate moon", line, ref n);
                 else if (tape != "" && table.Any(x => x.Name != "" && Key(x.Name) == Key(tape))) Skip("duplicate tape name", line, ref n);
                 // a tape name that is another moon's name would resolve to two moons
-                else if (tape != "" && LethalLevelLoader.PatchedContent.ExtendedLevels.Any(l => l != level && Key(l.NumberlessPlanetName) == Key(tape)))
+                else if (tape != "" && PatchedContent.ExtendedLevels.Any(l => l != level && Key(l.NumberlessPlanetName) == Key(tape)))
                     Skip("tape name is another moon's name", line, ref n);
                 else if (table.Any(x => x.Item == item)) Skip("duplicate item", line, ref n);
                 else table.Add(new Tape { Moon = level.NumberlessPlanetName, Name = tape, ItemName = item.itemName, Item = item, Level = level });
@@ -194,7 +194,7 @@ namespace CymeLia
         {
             // The file is written only when both items and levels are loaded, so discovery doesn't
             // produce an empty or partial default.
-            if (Items.Count == 0 || LethalLevelLoader.PatchedContent.ExtendedLevels.Count == 0) return;
+            if (Items.Count == 0 || PatchedContent.ExtendedLevels.Count == 0) return;
             List<string[]> rows = Discover();
             if (rows.Count == 0)
             {
@@ -237,7 +237,7 @@ namespace CymeLia
                 if (!Unlocks(item, null)) continue;
                 // The scene name comes from the same component Unlocks just checked.
                 string scene = sceneField.GetValue(item.spawnPrefab.GetComponent(cassette)) as string;
-                ExtendedLevel level = LethalLevelLoader.PatchedContent.ExtendedLevels.FirstOrDefault(l => l.SelectableLevel != null && l.SelectableLevel.sceneName == scene);
+                ExtendedLevel level = PatchedContent.ExtendedLevels.FirstOrDefault(l => l.SelectableLevel != null && l.SelectableLevel.sceneName == scene);
                 // Only the first videotape found for each moon is kept; cassettes whose scene
                 // matches no loaded level are dropped.
                 if (level == null || rows.Any(r => Key(r[0]) == Key(level.NumberlessPlanetName))) continue;
@@ -248,7 +248,7 @@ namespace CymeLia
                 rows.Add(new[] { level.NumberlessPlanetName, Key(name) == Key(level.NumberlessPlanetName) ? "" : name, item.itemName });
             }
             // the "Bury the Child" tape isn't found by the cassette scan above; add it for Roart by hand
-            ExtendedLevel roart = LethalLevelLoader.PatchedContent.ExtendedLevels.FirstOrDefault(l => Key(l.NumberlessPlanetName) == "roart");
+            ExtendedLevel roart = PatchedContent.ExtendedLevels.FirstOrDefault(l => Key(l.NumberlessPlanetName) == "roart");
             // Key("Bury the Child Videotape") also gives "burythechild", so the item matches with
             // or without the suffix.
             Item roartItem = Items.FirstOrDefault(i => i != null && i.spawnPrefab != null && Key(i.itemName) == "burythechild");
@@ -295,9 +295,9 @@ namespace CymeLia
             }
             // Moons without a tape are added after every tape, as ExtendedLevel values, unless
             // their route is hidden.
-            foreach (ExtendedLevel l in LethalLevelLoader.PatchedContent.ExtendedLevels)
+            foreach (ExtendedLevel l in PatchedContent.ExtendedLevels)
                 if (!l.IsRouteHidden && !all.Any(t => t.Level == l))
-                    keys.Add((Key(l.NumberlessPlanetName), (object)l));
+                    keys.Add((Key(l.NumberlessPlanetName), l));
             // Names made only of punctuation key to an empty string and are dropped here.
             return keys.Where(k => k.Item1 != "").ToList();
         }
